@@ -410,7 +410,7 @@ namespace MatrixInverse
                     // before Directory.Delete.
                     foreach (string curFile2 in workFiles)
                     {
-                        string[] filePathSplit = curFile2.Split('\\');
+                        string[] filePathSplit = curFile2.Split('\\', '/');
                         if (File.Exists(modelFolder + @"\" + filePathSplit[filePathSplit.Length - 1]))
                             File.Delete(modelFolder + @"\" + filePathSplit[filePathSplit.Length - 1]);
                         File.Move(curFile2, modelFolder + @"\" + filePathSplit[filePathSplit.Length - 1]);
