@@ -671,9 +671,9 @@ namespace MatrixInverse
                         string[] inPutFilesCurRoot =  Directory.GetFiles(folderReflect + @"\" + RootRecID_all[curRoot]);
                         for (int curFile = 0; curFile < inPutFilesCurRoot.Length; curFile++)
                         {
-                            // The file name is taken after the last backslash in the returned
-                            // path.
-                            string[] tempSplitter = inPutFilesCurRoot[curFile].Split(@"\".ToCharArray());
+                            // The file name is taken after the last backslash or slash in the
+                            // returned path.
+                            string[] tempSplitter = inPutFilesCurRoot[curFile].Split(@"\/".ToCharArray());
                             string fileID = tempSplitter[tempSplitter.Length - 1];
 
                             // File.Move throws if the target exists, so an older copy in the
