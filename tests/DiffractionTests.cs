@@ -1,4 +1,5 @@
 using System.IO;
+using System.Linq;
 using Xunit;
 
 namespace MatrixInverse.Tests
@@ -18,8 +19,7 @@ namespace MatrixInverse.Tests
         {
             string folder = Path.Combine(root, "Log", "Diffraction_Input-Output");
             File.Delete(Path.Combine(folder, "output_1.csv"));
-            File.WriteAllLines(Path.Combine(folder, "output_0.csv"), new[] { "SourceID,ReceiverID,Flag,Point,X,Y,Z" });
-            File.AppendAllLines(Path.Combine(folder, "output_0.csv"), rows);
+            File.WriteAllLines(Path.Combine(folder, "output_0.csv"), new[] { "SourceID,ReceiverID,Flag,Point,X,Y,Z" }.Concat(rows));
         }
 
         [Fact]

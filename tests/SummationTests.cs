@@ -43,8 +43,9 @@ namespace MatrixInverse.Tests
                 "S1-2,F1,1,94,96,97.4,99.9,102.2,100.9,96.9,90.9,2 Refl,-51.5,-2.5,3,0,0,0,0,0,0,0,0,43,45,46.4,48.9,51.2,49.9,45.9,39.9,55.6",
                 "S1-2,F1,1,94,96,97.4,99.9,102.2,100.9,96.9,90.9,Diffract,-49.1,-2.5,3,-20.2,-24.6,-25,-25,-25,-25,-25,-25,25.2,22.8,23.8,26.3,28.6,27.3,23.3,17.3,33",
             }, File.ReadAllLines(Path.Combine(root, "Result", "R1-2_breakdown.csv")));
-            Assert.Equal(5, Sample.Rows(root, "Result", "R1-1_breakdown.csv").Length - 1);
-            Assert.Equal(6, Sample.Rows(root, "Result", "R2-1_breakdown.csv").Length - 1);
+            // Two header lines, then 5 and 6 paths.
+            Assert.Equal(7, File.ReadAllLines(Path.Combine(root, "Result", "R1-1_breakdown.csv")).Length);
+            Assert.Equal(8, File.ReadAllLines(Path.Combine(root, "Result", "R2-1_breakdown.csv")).Length);
 
             string reflections = Path.Combine(root, "Log", "Reflection_Input-Output");
             Assert.Empty(Directory.GetDirectories(reflections));
