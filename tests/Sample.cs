@@ -23,8 +23,8 @@ namespace MatrixInverse.Tests
             return copy;
         }
 
-        // Runs "MONO_IOMAP=all mono <part>.exe <folder>" and gives what it printed.
-        public static string Run(string part, string folder)
+        // Runs "MONO_IOMAP=all mono <part>.exe <folder>", with LC_ALL=<culture> when one is given, and gives what it printed.
+        public static string Run(string part, string folder, string culture = null)
         {
             var start = new ProcessStartInfo("mono", "\"" + Path.Combine(BuildFolder, part + ".exe") + "\" \"" + folder + "\"")
             {
@@ -32,6 +32,8 @@ namespace MatrixInverse.Tests
                 RedirectStandardOutput = true,
             };
             start.EnvironmentVariables["MONO_IOMAP"] = "all";
+            if (culture != null)
+                start.EnvironmentVariables["LC_ALL"] = culture;
             using (Process process = Process.Start(start))
             {
                 string printed = process.StandardOutput.ReadToEnd();

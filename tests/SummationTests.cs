@@ -10,17 +10,18 @@ namespace MatrixInverse.Tests
     // its A-weighted bands (-26.2, -16.1, -8.6, -3.2, 0, 1.2, 1, -1.1) are summed as energies.
     public class SummationTests
     {
-        static string RunBoth(string root)
+        static string RunBoth(string root, string culture = null)
         {
-            Sample.Run("002_MatrixInverse", Path.Combine(root, "Log"));
-            return Sample.Run("001_MatrixInverse", root);
+            Sample.Run("002_MatrixInverse", Path.Combine(root, "Log"), culture);
+            return Sample.Run("001_MatrixInverse", root, culture);
         }
 
         [Fact]
         public void WritesBreakdownsAndSummaryAndMovesTheReflectionFilesUp()
         {
             string root = Sample.Copy();
-            Assert.Contains("Run Time Total: ", RunBoth(root));
+            // On a machine whose culture writes decimal commas: the same figures, with decimal points.
+            Assert.Contains("Run Time Total: ", RunBoth(root, "de_DE.UTF-8"));
 
             // R1-1: 55 for Hospital, 64.5 - 55 - 0.4 = 9.1 over. R1-2: 65 for Education, 65.3 is within the 0.4 margin.
             // R2-1: 70 for Domestic; its total holds its reflections of orders 1, 2 and 3.
@@ -68,28 +69,33 @@ namespace MatrixInverse.Tests
         }
 
         [Fact]
-        public void ZeroCellsAndCriteriaByUse()
+        public void ZeroOrBlankCellsCriteriaByUseAndNoDiffractionFile()
         {
             string root = Sample.Copy();
-            // F2's 63 Hz cells all 0: no energy, so a level of 0 dB rather than 10 log10(3) = 4.8 dB.
+            // F2's 63 Hz cells 0, 0 and blank: no energy, so a level of 0 dB rather than 10 log10(3) = 4.8 dB.
             using (var book = new XLWorkbook(Path.Combine(root, "SoundPowerLevel_Results.xlsx")))
             {
-                for (int row = 2; row < 5; row++)
+                for (int row = 2; row < 4; row++)
                     book.Worksheet("F2").Cell(row, 2).Value = 0;
+                book.Worksheet("F2").Cell(4, 2).Clear();
                 book.Save();
             }
             string receivers = Path.Combine(root, "Log", "Reflection_Input-Output", "Receivers.csv");
             File.WriteAllText(receivers, File.ReadAllText(receivers).Replace("Hospital", "Office").Replace("Education", "Worship").Replace("Domestic", "Shop"));
+            // R2-1's only path file gone: no diffraction file for it, so S2-1 reaches it directly.
+            File.Delete(Path.Combine(root, "Log", "Diffraction_Input-Output", "output_1.csv"));
             RunBoth(root);
 
             // 63 Hz at R1-1 from S2-1 direct: 0 - 49.6 + 1.0 + 3 = -45.6.
             Assert.StartsWith("S2-1,F2,2,0,97.8,99.1,101.4,103.6,101.7,97.7,91.7,Direct,-49.6,1.0,3,0,0,0,0,0,0,0,0,-45.6,",
                 Sample.Rows(root, "Result", "R1-1_breakdown.csv")[2]);
+            // S2-1 direct at R2-1, 100 m away: -20 log10(100) - 11 = -51, so a total of 60.7 dB(A) and R2-1's 62.6 becomes 64.8.
+            Assert.StartsWith("S2-1,F2,2,0,97.8,99.1,101.4,103.6,101.7,97.7,91.7,Direct,-51,1.0,3,", Sample.Rows(root, "Result", "R2-1_breakdown.csv")[3]);
             Assert.Equal(new[]
             {
                 "R1-1,80,0,0,1,Office,70,64.5,0,None,None,64.5,0,65,65",
                 "R1-2,80,40,0,2,Worship,65,65.3,0,None,None,65.3,0,65,65",
-                "R2-1,100,0,0,1,Shop,55,62.6,7.2,None,None,62.6,7.2,63,63",
+                "R2-1,100,0,0,1,Shop,55,64.8,9.4,None,None,64.8,9.4,65,65",
             }, Sample.Rows(root, "Result", "ResultSummary.csv"));
         }
     }

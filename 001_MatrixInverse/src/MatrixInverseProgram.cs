@@ -6,6 +6,8 @@ using Microsoft.Office.Interop.Excel;
 using System.Linq;                  //Import for Enumeration
 using System.Collections.Generic;
 using System.Threading.Tasks;
+using System.Globalization;
+using System.Threading;
 
 namespace MatrixInverse
 {
@@ -48,6 +50,11 @@ namespace MatrixInverse
 
             int numArguments = args.Length;
             string userName = Environment.UserName;
+
+            // Numbers are read and written with '.' as the decimal separator, on every thread, whatever
+            // the machine's culture, so that the comma stays the CSV files' column separator.
+            CultureInfo.DefaultThreadCurrentCulture = CultureInfo.InvariantCulture;
+            Thread.CurrentThread.CurrentCulture = CultureInfo.InvariantCulture;
 
             Stopwatch mainStopWatch = new Stopwatch();
             Stopwatch grandTotal = new Stopwatch();
@@ -231,7 +238,7 @@ namespace MatrixInverse
                         {
                             // A blank or zero cell counts as no energy rather than 10^0 = 1.
                             // Otherwise an empty cell would add energy equal to 0 dB.
-                            if ((sheet.Cells[j, i].Value2 == 0))
+                            if (sheet.Cells[j, i].Value2 == null || sheet.Cells[j, i].Value2 == 0)
                             {
                                 SWL = 0;
                             }
@@ -430,10 +437,12 @@ namespace MatrixInverse
                         double[] diffrCorr = new double[8];
 
                         string[] fileList = Directory.GetFiles(folderDiffract, RootRecID_all[curRootRec]);
-                        // The diffraction file is opened without an existence check, so a receiver
-                        // without one throws inside the parallel loop.
+                        // A receiver without a diffraction file has no screened paths, so every
+                        // source reaches it directly.
                         string filePath = folderDiffract + @"\" + curRecID + "_Diffraction.csv";
 
+                        if (File.Exists(filePath))
+                        {
                         File.ReadAllLines(filePath);
 
                         StreamReader sr2 = new StreamReader(filePath);
@@ -497,6 +506,7 @@ namespace MatrixInverse
                             DiffractionOutput.Add(outTemp);
                         }
                         sr2.Close();
+                        }
 
                         //#####Direct Sound#####
 
@@ -668,6 +678,8 @@ namespace MatrixInverse
                     //Move Files Post-Cleanup
                     for (int curRoot = 0; curRoot < RootRecID_all.Count; curRoot++)
                     {
+                        // A root group without reflections has no folder to empty.
+                        if (!Directory.Exists(folderReflect + @"\" + RootRecID_all[curRoot])) continue;
                         string[] inPutFilesCurRoot =  Directory.GetFiles(folderReflect + @"\" + RootRecID_all[curRoot]);
                         for (int curFile = 0; curFile < inPutFilesCurRoot.Length; curFile++)
                         {

@@ -4,6 +4,8 @@ using System.Linq;
 using System.Threading.Tasks;
 using System.Diagnostics;
 using System.Collections.Generic;
+using System.Globalization;
+using System.Threading;
 
 namespace MatrixInverse
 {
@@ -41,6 +43,11 @@ namespace MatrixInverse
         static void Main(string[] args)
         {
             string username = Environment.UserName; // Getting username
+
+            // Numbers are read and written with '.' as the decimal separator, on every thread, whatever
+            // the machine's culture, so that the comma stays the CSV files' column separator.
+            CultureInfo.DefaultThreadCurrentCulture = CultureInfo.InvariantCulture;
+            Thread.CurrentThread.CurrentCulture = CultureInfo.InvariantCulture;
 
             string barFile, sourcesFile, receiversFile;
             TimeSpan elapsedTime; // Time taken by program
