@@ -103,7 +103,7 @@ namespace MatrixInverse
                 Dictionary<string, double[]> sourceXYZ = new Dictionary<string, double[]>();
                 Dictionary<int, double[]> barrierXYZ = new Dictionary<int, double[]>();
                 Dictionary<string, double[]> receiverXYZ = new Dictionary<string, double[]>();
-                Dictionary<string, string> flowID_2 = new Dictionary<string, string>();
+                Dictionary<string, string> sourceFlowID = new Dictionary<string, string>();
                 Dictionary<string, double> barHeightSource = new Dictionary<string, double>();
                 Dictionary<int, string> EleBar = new Dictionary<int, string>();
 
@@ -123,7 +123,7 @@ namespace MatrixInverse
                     sourceID[curSrcNum] = sources2DCoOrdSplit[0];
                     floID[curSrcNum] = sources2DCoOrdSplit[1];
                     // Duplicate source or receiver IDs make Dictionary.Add throw.
-                    flowID_2.Add(sources2DCoOrdSplit[0], sources2DCoOrdSplit[1]);
+                    sourceFlowID.Add(sources2DCoOrdSplit[0], sources2DCoOrdSplit[1]);
                     srcCounter++;
                     double[] SourceXYZ = new double[3];
                     for (int i = 0; i < 3; i++)
@@ -184,7 +184,7 @@ namespace MatrixInverse
 
                     StreamReader reader = new StreamReader(workDir + @"\output_" + curFile.ToString() + ".csv");
                     List<int> lineNums = new List<int>();
-                    List<string> FlowIDs = new List<string>();
+                    List<string> FileReceiverIDs = new List<string>();
                     int fileNo = 1;
                     List<List<string[]>> flowGroups = new List<List<string[]>>();
                     List<string[]> trialFlows = new List<string[]>();
@@ -192,21 +192,20 @@ namespace MatrixInverse
                     reader.ReadLine();
                     string line;
                     int localFile = 1;
-                    string FlowID = "";
                     while ((line = reader.ReadLine()) != null)
                     {
                         string[] rows = line.Split(',');
 
-                        if (!(FlowIDs.Contains(rows[1])))
+                        if (!(FileReceiverIDs.Contains(rows[1])))
                         {
                             lineNums.Add(fileNo);
-                            FlowIDs.Add(rows[1]);
+                            FileReceiverIDs.Add(rows[1]);
                         }
                         fileNo++;
                     }
 
-                    // The sentinel after the last row makes lineNums[curFlNo + 1] valid for the
-                    // final flow ID.
+                    // The sentinel after the last row makes lineNums[curFileRec + 1] valid for the
+                    // final receiver ID.
                     lineNums.Add(fileNo);
 
                     reader.Close();
@@ -218,17 +217,17 @@ namespace MatrixInverse
                     reader.ReadLine();
 
                     localFile = 1;
-                    for (int curFlNo = 0; curFlNo < FlowIDs.Count; curFlNo++)
+                    for (int curFileRec = 0; curFileRec < FileReceiverIDs.Count; curFileRec++)
                     {
-                        // Result files are named by flow ID. Two tasks writing the same flow ID
-                        // would overwrite each other's result when moving it into modelFolder.
-                        StreamWriter writer = new StreamWriter(workDir + @"\" + FlowIDs[curFlNo].ToString() + "_Diffraction.csv");
+                        // Result files are named by receiver ID. Two tasks writing the same receiver
+                        // ID would overwrite each other's result when moving it into modelFolder.
+                        StreamWriter writer = new StreamWriter(workDir + @"\" + FileReceiverIDs[curFileRec] + "_Diffraction.csv");
 
                         writer.WriteLine("SourceID,Flow ID, ReceiverID,DirectDist,DiffractDi,PathDiff,DistAttune,Corr63Hz,Corr125Hz,Corr250Hz,Corr500Hz,Corr1000Hz,Corr2000Hz,Corr4000Hz,Corr8000Hz");
-                        // lineNums holds each flow ID's first data row, counted from 1 after the
-                        // header. The rows are assumed to be grouped by flow ID, since the reader
-                        // reads them in order.
-                        for (int curRow = lineNums[curFlNo]; curRow < lineNums[curFlNo + 1]; curRow++)
+                        // lineNums holds each receiver ID's first data row, counted from 1 after
+                        // the header. The rows are assumed to be grouped by receiver ID, since the
+                        // reader reads them in order.
+                        for (int curRow = lineNums[curFileRec]; curRow < lineNums[curFileRec + 1]; curRow++)
                         {
                             double[] corrections = new double[8];
                             line = reader.ReadLine();
@@ -239,7 +238,7 @@ namespace MatrixInverse
                             {
                                 string sourceName = row[0];
 
-                                string flow = row[1];
+                                string receiverName = row[1];
 
 
                                 // Each barrier hit takes four columns (name then x, y, z) after
@@ -255,8 +254,7 @@ namespace MatrixInverse
                                 int endCol = row.Length - 3;
                                 int sIndex = Array.IndexOf(sourceID, sourceName);
 
-                                // Column 2 of the row is used as the receiver ID for lookups.
-                                int rIndex = Array.IndexOf(receiverID, flow);
+                                int rIndex = Array.IndexOf(receiverID, receiverName);
                                 // If the path's first point equals the source, that group is not a
                                 // barrier, so the barrier count drops and the first barrier point
                                 // moves to column 8.
@@ -268,7 +266,7 @@ namespace MatrixInverse
 
                                 // If the path's last point equals the receiver, that group is
                                 // dropped from the end, so j3 comes from the group before it.
-                                if (receiverXYZ[flow][0] == double.Parse(row[endCol]) && receiverXYZ[flow][1] == double.Parse(row[endCol + 1]) && receiverXYZ[flow][2] == double.Parse(row[endCol + 2]))
+                                if (receiverXYZ[receiverName][0] == double.Parse(row[endCol]) && receiverXYZ[receiverName][1] == double.Parse(row[endCol + 1]) && receiverXYZ[receiverName][2] == double.Parse(row[endCol + 2]))
                                 {
                                     totalBarriersLine--;
                                     endCol = endCol - 4;
@@ -306,7 +304,7 @@ namespace MatrixInverse
                                     j1[j] = double.Parse(row[startCol + j]);
                                     j3[j] = double.Parse(row[endCol + j]);
                                 }
-                                dirDist = Math.Sqrt(Math.Pow((sourceXYZ[sourceName][0] - receiverXYZ[flow][0]), 2) + Math.Pow((sourceXYZ[sourceName][1] - receiverXYZ[flow][1]), 2) + Math.Pow((sourceXYZ[sourceName][2] - receiverXYZ[flow][2]), 2));
+                                dirDist = Math.Sqrt(Math.Pow((sourceXYZ[sourceName][0] - receiverXYZ[receiverName][0]), 2) + Math.Pow((sourceXYZ[sourceName][1] - receiverXYZ[receiverName][1]), 2) + Math.Pow((sourceXYZ[sourceName][2] - receiverXYZ[receiverName][2]), 2));
 
                                 pathDiff = 0.0;
 
@@ -314,7 +312,7 @@ namespace MatrixInverse
                                 // point, along consecutive barrier points, then from the last used
                                 // point to the receiver.
                                 ssource2keyPath = Math.Sqrt(Math.Pow((sourceXYZ[sourceName][0] - j1[0]), 2) + Math.Pow((sourceXYZ[sourceName][1] - j1[1]), 2) + Math.Pow((sourceXYZ[sourceName][2] - j1[2]), 2));
-                                key2recPath = Math.Sqrt(Math.Pow((receiverXYZ[flow][0] - j3[0]), 2) + Math.Pow((receiverXYZ[flow][1] - j3[1]), 2) + Math.Pow((receiverXYZ[flow][2] - j3[2]), 2));
+                                key2recPath = Math.Sqrt(Math.Pow((receiverXYZ[receiverName][0] - j3[0]), 2) + Math.Pow((receiverXYZ[receiverName][1] - j3[1]), 2) + Math.Pow((receiverXYZ[receiverName][2] - j3[2]), 2));
                                 barrier2barrierDiff = 0.0;
                                 if (totalBarriersLine > 1)
                                 {
@@ -397,7 +395,7 @@ namespace MatrixInverse
                                 // -20*2 - 11 = -51.
                                 double diatAttCorr = Math.Round(-20.0 * Math.Log10(dirDist) - 11, 1);
 
-                                string row_out = sourceName.ToString() + "," + flowID_2[sourceName].ToString() + "," + flow.ToString() + "," + Math.Round(dirDist, 3).ToString() + "," + Math.Round(sourcereceiverPath, 3).ToString() + "," + Math.Round(pathDiff, 3).ToString() + "," + diatAttCorr.ToString();
+                                string row_out = sourceName + "," + sourceFlowID[sourceName] + "," + receiverName + "," + Math.Round(dirDist, 3).ToString() + "," + Math.Round(sourcereceiverPath, 3).ToString() + "," + Math.Round(pathDiff, 3).ToString() + "," + diatAttCorr.ToString();
                                 for (int i = 0; i < 8; i++)
                                     row_out = row_out + "," + Math.Round(corrections[i], 1).ToString();
                                 writer.WriteLine(row_out);
