@@ -15,16 +15,14 @@ namespace MatrixInverse
     {
         public static double DotProduct(double[] point1, double[] point2)
         {
-            var output = point1[0] * point2[0] + point1[1] * point2[1] + point1[2] * point2[2];
-            return output;
+            return point1[0] * point2[0] + point1[1] * point2[1] + point1[2] * point2[2];
         }
 
         public static double[] CrossProduct(double[] point1, double[] point2)
         {
-            var output = new double[]{ point1[1] * point2[2] - point1[2] * point2[1],
-                                        point1[2] * point2[0] - point1[0] * point2[2],
-                                        point1[0] * point2[1] - point1[1] * point2[0]};
-            return output;
+            return new double[]{ point1[1] * point2[2] - point1[2] * point2[1],
+                                  point1[2] * point2[0] - point1[0] * point2[2],
+                                  point1[0] * point2[1] - point1[1] * point2[0]};
         }
 
         public static double Sign(double value)

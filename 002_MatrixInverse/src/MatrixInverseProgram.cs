@@ -14,8 +14,7 @@ namespace MatrixInverse
 
         public static double DotProduct(double[] point1, double[] point2)
         {
-            double q1q2 = point1[0] * point2[0] + point1[1] * point2[1] + point1[2] * point2[2];
-            return q1q2;
+            return point1[0] * point2[0] + point1[1] * point2[1] + point1[2] * point2[2];
         }
 
 
@@ -276,7 +275,7 @@ namespace MatrixInverse
                                 double pathDiff;
                                 double dirDist;
                                 double sourcereceiverPath;
-                                double ssource2keyPath;
+                                double source2keyPath;
                                 double key2recPath;
                                 double barrier2barrierDiff;
                                 // Uses 331 m/s scaled by the square root of a fixed factor.
@@ -311,7 +310,7 @@ namespace MatrixInverse
                                 // The diffracted path runs from the source to the first barrier
                                 // point, along consecutive barrier points, then from the last used
                                 // point to the receiver.
-                                ssource2keyPath = Math.Sqrt(Math.Pow((sourceXYZ[sourceName][0] - j1[0]), 2) + Math.Pow((sourceXYZ[sourceName][1] - j1[1]), 2) + Math.Pow((sourceXYZ[sourceName][2] - j1[2]), 2));
+                                source2keyPath = Math.Sqrt(Math.Pow((sourceXYZ[sourceName][0] - j1[0]), 2) + Math.Pow((sourceXYZ[sourceName][1] - j1[1]), 2) + Math.Pow((sourceXYZ[sourceName][2] - j1[2]), 2));
                                 key2recPath = Math.Sqrt(Math.Pow((receiverXYZ[receiverName][0] - j3[0]), 2) + Math.Pow((receiverXYZ[receiverName][1] - j3[1]), 2) + Math.Pow((receiverXYZ[receiverName][2] - j3[2]), 2));
                                 barrier2barrierDiff = 0.0;
                                 if (totalBarriersLine > 1)
@@ -324,7 +323,7 @@ namespace MatrixInverse
                                     }
                                 }
 
-                                sourcereceiverPath = ssource2keyPath + key2recPath + barrier2barrierDiff;
+                                sourcereceiverPath = source2keyPath + key2recPath + barrier2barrierDiff;
 
                                 pathDiff = sourcereceiverPath - dirDist;
 
@@ -345,7 +344,7 @@ namespace MatrixInverse
                                         // For example, with 60 and 50 m legs, dirDist 100 and
                                         // pathDiff 10, the root is sqrt(15000), about 122.5, so
                                         // dirCor = 10^(-0.061), about 0.87.
-                                        dirCor = Math.Pow(10, (Math.Sqrt(ssource2keyPath * key2recPath * dirDist / (2 * pathDiff)) * -1.0 / 2000));
+                                        dirCor = Math.Pow(10, (Math.Sqrt(source2keyPath * key2recPath * dirDist / (2 * pathDiff)) * -1.0 / 2000));
                                     }
                                     else
                                         dirCor = 1.0;
@@ -363,8 +362,6 @@ namespace MatrixInverse
                                     {
                                         // This ratio tends to 3 when the spacing is large compared
                                         // with the wavelength, and to 1 when it is small.
-                                        double numerator = Math.Pow((waveLength / barrier2barrierDiff * 5.0), 2) + 1.0;
-                                        double denominator = Math.Pow((waveLength / barrier2barrierDiff * 5.0), 2) + 1 / 3.0;
                                         varAttCorr = (Math.Pow((waveLength / barrier2barrierDiff * 5.0), 2) + 1) / (Math.Pow((waveLength / barrier2barrierDiff * 5.0), 2) + 0.333333333333333333333);
                                     }
                                     // Below 1 m the term is checked for a negative sign first, and
@@ -393,9 +390,9 @@ namespace MatrixInverse
                                 }
                                 // Distance loss is rounded to 0.1 dB. For example, at 100 m it is
                                 // -20*2 - 11 = -51.
-                                double diatAttCorr = Math.Round(-20.0 * Math.Log10(dirDist) - 11, 1);
+                                double distAttCorr = Math.Round(-20.0 * Math.Log10(dirDist) - 11, 1);
 
-                                string row_out = sourceName + "," + sourceFlowID[sourceName] + "," + receiverName + "," + Math.Round(dirDist, 3).ToString() + "," + Math.Round(sourcereceiverPath, 3).ToString() + "," + Math.Round(pathDiff, 3).ToString() + "," + diatAttCorr.ToString();
+                                string row_out = sourceName + "," + sourceFlowID[sourceName] + "," + receiverName + "," + Math.Round(dirDist, 3).ToString() + "," + Math.Round(sourcereceiverPath, 3).ToString() + "," + Math.Round(pathDiff, 3).ToString() + "," + distAttCorr.ToString();
                                 for (int i = 0; i < 8; i++)
                                     row_out = row_out + "," + Math.Round(corrections[i], 1).ToString();
                                 writer.WriteLine(row_out);
