@@ -43,7 +43,6 @@ namespace MatrixInverse
         static void Main(string[] args)
         {
             string workingDirectory;
-            string assemblyLocation;
             string inputBarrierCSV, inputSourceCSV, inputReceiverCSV;
 
             int numArguments = args.Length;
@@ -61,14 +60,13 @@ namespace MatrixInverse
             
             if (args.Length != 0)
             {
-                assemblyLocation = args[0];
+                workingDirectory = args[0];
             }
             else
             {
-                assemblyLocation = Directory.GetCurrentDirectory();
+                workingDirectory = Directory.GetCurrentDirectory();
             }
 
-            workingDirectory = assemblyLocation;
             string inputFileDir = workingDirectory + @"\Log\Reflection_Input-Output";
             string resultFolder = workingDirectory + @"\Result";
 
@@ -317,10 +315,10 @@ namespace MatrixInverse
 
                     // These buffers are allocated per receiver inside the parallel body, so no
                     // state leaks between receivers or threads.
-                    double[] SPLRefl = new double[3];
+                    double[] SPLUpToOrder = new double[3];
                     double[] SPLDiffr = new double[3];
                     double[] SPL = new double[8];
-                    List<string> EachBarrierID = new List<string>();
+                    List<string> DiffractedSourceID = new List<string>();
 
                     StreamWriter outputBreakdown = new StreamWriter(resultFolder + @"\" + curRecID + "_breakdown.csv");
                     outputBreakdown.WriteLine(",,,SWL (dB(A)),,,,,,,,,,,,Diffraction Correction dB,,,,,,,,Total by Freq dB");
@@ -342,7 +340,7 @@ namespace MatrixInverse
 
                                 StreamReader sr = new StreamReader(filePathRefl);
                                 string s = sr.ReadLine();
-                                // The first ReadLine skips the header row. Rows with seven or
+                                // The first ReadLine skips the header row. Rows with six or
                                 // fewer columns are ignored.
                                 while ((s = sr.ReadLine()) != null)
                                 {
@@ -395,15 +393,15 @@ namespace MatrixInverse
                                                 // Orders are cumulative. A 1st-order path feeds all
                                                 // three totals, a 2nd-order path feeds indexes 1 and
                                                 // 2, and a 3rd-order path feeds index 2 only.
-                                                SPLRefl[0] = SPLRefl[0] + Math.Pow(10, (SPLWeighted / 10));
+                                                SPLUpToOrder[0] = SPLUpToOrder[0] + Math.Pow(10, (SPLWeighted / 10));
                                             }
 
                                             if (reflOrder == 1 || reflOrder ==2)
                                             {
-                                                SPLRefl[1] = SPLRefl[1] + Math.Pow(10, (SPLWeighted / 10));
+                                                SPLUpToOrder[1] = SPLUpToOrder[1] + Math.Pow(10, (SPLWeighted / 10));
                                             }
 
-                                            SPLRefl[2] = SPLRefl[2] + Math.Pow(10, (SPLWeighted / 10));
+                                            SPLUpToOrder[2] = SPLUpToOrder[2] + Math.Pow(10, (SPLWeighted / 10));
 
                                             // Write Reflection Output
                                             temp2 = temp2 + "," + Math.Round(SPL[i], 1);
@@ -414,10 +412,10 @@ namespace MatrixInverse
                                         // Log10 of the energy sum of the eight A-weighted octaves.
                                         // If every octave contributes nothing the sum is 0 and
                                         // this becomes negative infinity.
-                                        double SPLEachBarrier = Math.Log10(SPLTotal) * 10;
+                                        double SPLEachPath = Math.Log10(SPLTotal) * 10;
                                         string outTemp = surfaceID +  "," + curFlow + ","
                                         + roadType[surfaceID] + temp3 + "," + reflOrder.ToString() + " Refl," + Math.Round(curNLength, 1) + "," + surfaceCoeff.ToString("0.0") +
-                                        ",3,0,0,0,0,0,0,0,0" + temp + temp2 + "," + Math.Round(SPLEachBarrier, 1);
+                                        ",3,0,0,0,0,0,0,0,0" + temp + temp2 + "," + Math.Round(SPLEachPath, 1);
 
 
                                         ReflectionOutput.Add(outTemp);
@@ -479,10 +477,9 @@ namespace MatrixInverse
 
                                 for (int j = 0; j < 3; j++)
                                 {
-                                    // Despite the name, SPLRefl accumulates all contributions.
                                     // Diffracted energy goes into every order total, so each total
                                     // includes the same diffraction and direct sound.
-                                    SPLRefl[j] = SPLRefl[j] + Math.Pow(10, SPLDiffW / 10);
+                                    SPLUpToOrder[j] = SPLUpToOrder[j] + Math.Pow(10, SPLDiffW / 10);
                                 }
 
                                 // Write Diffraction Output
@@ -490,16 +487,16 @@ namespace MatrixInverse
                                 temp2 = temp2 + "," + Math.Round(SPL[i], 1);
                                 temp3 = temp3 + "," + Math.Round(ListSWLOctave[FlowIDList.IndexOf(curFlow)][i], 1);
 
-                                if (!EachBarrierID.Contains(surfaceID))
+                                if (!DiffractedSourceID.Contains(surfaceID))
                                 {
-                                    EachBarrierID.Add(surfaceID);
+                                    DiffractedSourceID.Add(surfaceID);
                                 }
                             }
 
-                            double SPLEachBarrier = Math.Log10(SPLTotal) * 10;
-                            string outTemp = surfaceID.ToString() + ","
-                             + curFlow.ToString() + "," + roadType[surfaceID] + temp3 + ",Diffract," + Math.Round(Attn,1) + "," + surfaceCoeff.ToString("0.0") +
-                             ",3" + temp + temp4 + temp2 + "," + Math.Round(SPLEachBarrier, 1);
+                            double SPLEachPath = Math.Log10(SPLTotal) * 10;
+                            string outTemp = surfaceID + ","
+                             + curFlow + "," + roadType[surfaceID] + temp3 + ",Diffract," + Math.Round(Attn,1) + "," + surfaceCoeff.ToString("0.0") +
+                             ",3" + temp + temp4 + temp2 + "," + Math.Round(SPLEachPath, 1);
 
                             DiffractionOutput.Add(outTemp);
                         }
@@ -517,7 +514,7 @@ namespace MatrixInverse
                             // is treated as screened. Its direct path is skipped so the same
                             // source is not counted twice. This relies on the diffraction loop
                             // running first.
-                            if (!EachBarrierID.Contains(curSeg))
+                            if (!DiffractedSourceID.Contains(curSeg))
                             {
                                 string curFlow = flowID[sourceRelative];
                                 List<double> curSWLFlow = ListSWLOctave[FlowIDList.IndexOf(curFlow)];
@@ -553,19 +550,19 @@ namespace MatrixInverse
 
                                     for (int j = 0; j < 3; j++)
                                     {
-                                        SPLRefl[j] = SPLRefl[j] + Math.Pow(10, SPLWeighted[i] / 10);
+                                        SPLUpToOrder[j] = SPLUpToOrder[j] + Math.Pow(10, SPLWeighted[i] / 10);
                                     }
 
                                     temp3 = temp3 + "," + Math.Round(ListSWLOctave[FlowIDList.IndexOf(curFlow)][i], 1);
                                     temp2 = temp2 + "," + Math.Round(SPL[i], 1);
                                 }
 
-                                double SPLEachBarrier = Math.Log10(SPLTotal) * 10;
+                                double SPLEachPath = Math.Log10(SPLTotal) * 10;
 
 
-                                string outTemp = sourceID[sourceRelative].ToString() + "," + curFlow.ToString() + ","
+                                string outTemp = sourceID[sourceRelative] + "," + curFlow + ","
                                             + roadType[sourceID[sourceRelative]] + temp3 + ",Direct," + Math.Round(receiverCorr_m, 1) + "," + surfaceCoeff.ToString("0.0") +
-                                            ",3,0,0,0,0,0,0,0,0" + temp + temp2 + "," + Math.Round(SPLEachBarrier, 1);
+                                            ",3,0,0,0,0,0,0,0,0" + temp + temp2 + "," + Math.Round(SPLEachPath, 1);
 
                                 outputBreakdown.WriteLine(outTemp);
                             }
@@ -598,9 +595,9 @@ namespace MatrixInverse
                         // order, and index 2 holds all three orders. Diffraction and direct energy
                         // are added to all three, so index 2 is the full total used in the
                         // summary.
-                        if (SPLRefl[overallCal]>0)
+                        if (SPLUpToOrder[overallCal]>0)
                         {
-                            SPLsOverall[overallCal] = Math.Log10(SPLRefl[overallCal]) * 10;
+                            SPLsOverall[overallCal] = Math.Log10(SPLUpToOrder[overallCal]) * 10;
                             SPLsOverall[overallCal] = Math.Round(SPLsOverall[overallCal], 1, MidpointRounding.AwayFromZero);
                             // Linear back-conversion of the rounded total. Example: 70.0 gives
                             // (70.0 - 1.7) / 0.94 = 72.7. The result is not written to the
@@ -636,7 +633,7 @@ namespace MatrixInverse
                     // Example: 70.3 against 70 gives max(0, -0.1) = 0, while 71.0 gives 0.6.
                     double SPLExceed = Math.Max(0, SPLsOverall[2] - SPLRecCriteria - 0.4);
 
-                    string curOutputResult = receiverID[recIndex].ToString() + "," + receiverCoor[recIndex, 0].ToString() + "," + receiverCoor[recIndex, 1].ToString() + "," +
+                    string curOutputResult = receiverID[recIndex] + "," + receiverCoor[recIndex, 0].ToString() + "," + receiverCoor[recIndex, 1].ToString() + "," +
                         receiverCoor[recIndex, 2].ToString() + "," + recFloorLv[recIndex].ToString() + "," +
                         receiverUse[recIndex] + "," + SPLRecCriteria.ToString() + "," + Math.Round(SPLsOverall[2], 1) + "," +
                         Math.Round(SPLExceed, 1) + ",None,None," + Math.Round(SPLsOverall[2], 1) + "," + Math.Round(SPLExceed, 1) + "," + 
