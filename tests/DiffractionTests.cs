@@ -4,7 +4,7 @@ using Xunit;
 
 namespace MatrixInverse.Tests
 {
-    // Job 1: 002_MatrixInverse on <copy>\Log. The wavelength of band i is 331 * sqrt(1.0915750915747562) / f,
+    // 002_MatrixInverse on <copy>\Log. The wavelength of band i is 331 * sqrt(1.0915750915747562) / f,
     // about 345.82 / f m; a correction is -10 log10(3 + 20 / wavelength * spacing factor * path difference
     // * extra factor), less 3 dB for a height match, floored at -20 dB (one barrier) or -25 dB (several).
     public class DiffractionTests

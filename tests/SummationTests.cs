@@ -4,7 +4,7 @@ using Xunit;
 
 namespace MatrixInverse.Tests
 {
-    // Job 2: 002_MatrixInverse on <copy>\Log, then 001_MatrixInverse on <copy>. Octave levels per flow are energy sums
+    // 002_MatrixInverse on <copy>\Log, then 001_MatrixInverse on <copy>. Octave levels per flow are energy sums
     // of the workbook's rows 2-4: F1 94.0, 96.0, 97.4, 99.9, 102.2, 100.9, 96.9, 90.9 and F2 95.5, 97.8, 99.1, 101.4,
     // 103.6, 101.7, 97.7, 91.7 dB. A path adds its distance term or path correction, surface correction and 3 dB;
     // its A-weighted bands (-26.2, -16.1, -8.6, -3.2, 0, 1.2, 1, -1.1) are summed as energies.
